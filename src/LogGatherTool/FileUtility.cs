@@ -119,7 +119,7 @@ namespace LogGatherTool
             string[] subDirs = Directory.GetDirectories(inSrcPath, "*.*", SearchOption.AllDirectories);
             foreach (string c in subDirs)
             {
-                string name = c.Substring(inSrcPath.Length).Trim('\\');
+                string name = c.Substring(inSrcPath.Length).Trim(Path.DirectorySeparatorChar);
                 string cpath = Path.Combine(inDstPath, name);
                 if (!Directory.Exists(cpath))
                 {
@@ -134,7 +134,7 @@ namespace LogGatherTool
             string[] files = Directory.GetFiles(inSrcPath, "*.*", SearchOption.AllDirectories);
             foreach (string srcFile in files)
             {
-                string dstFile = srcFile.Substring(inSrcPath.Length).Trim('\\');
+                string dstFile = srcFile.Substring(inSrcPath.Length).Trim(Path.DirectorySeparatorChar);
                 string dstFilePath = Path.Combine(inDstPath, dstFile);
                 if (!CopyFile(srcFile, dstFilePath, inOverWrite))
                 {
