@@ -58,7 +58,7 @@ namespace LogGatherTool.Tests
                 Assert.NotEqual(0, archive.GetEntry("ipinfo.txt").Length);
                 Assert.NotEqual(0, archive.GetEntry("sysinfo.txt").Length);
                 Assert.NotEqual(0, archive.GetEntry("dxdiag.txt").Length);
-                Assert.Contains("\t(1)\t", Read(archive, "EventSystem.txt"));
+                Assert.Contains("first line", Read(archive, "EventSystem.txt"));
                 Assert.Contains("second line", Read(archive, "EventSystem.txt"));
                 Assert.Contains("LogGatherTool.exe,LogGatherTool,", Read(archive, "ProgramModuleListHost.csv"));
                 Assert.Equal("Host/Logs/a.log", Read(archive, "Host/User/Logs/a.log"));
