@@ -114,6 +114,8 @@ namespace LogGatherTool.Tests
                 string stubs = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "stubs"));
                 info.EnvironmentVariables["PATH"] = stubs + Path.PathSeparator + info.EnvironmentVariables["PATH"];
             }
+            // A temp folder with a space in its name, as under a user name with a space.
+            info.EnvironmentVariables["TMPDIR"] = Directory.CreateDirectory(Path.Combine(_dir, "temp dir")).FullName;
             info.EnvironmentVariables["SystemRoot"] = _dir;
             info.EnvironmentVariables["XDG_CONFIG_HOME"] = Path.Combine(_dir, "config");
             info.EnvironmentVariables["MONO_EVENTLOG_TYPE"] = "local:" + Path.Combine(_dir, "events");

@@ -174,7 +174,7 @@ namespace LogGatherTool
                                     test.StartInfo.WorkingDirectory = _workPath;
                                     test.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
                                     test.StartInfo.CreateNoWindow = true;
-                                    test.StartInfo.Arguments = " /t " + dxinfo_log_file;
+                                    test.StartInfo.Arguments = " /t \"" + dxinfo_log_file + "\"";
 
                                     test.Start();
                                     test.WaitForExit();
