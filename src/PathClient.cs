@@ -6,7 +6,7 @@ namespace LogGatherTool
 	public class PathClient
 	{
 		public const string COMPANY_NAME = "QualaTo";
-		public const string PURODUCT_NAME = "xSync Classroom";
+		public const string PRODUCT_NAME = "xSync Classroom";
 		public const string CLIENT = "Client";
 		public const string BIN = "Bin";
 
@@ -23,7 +23,7 @@ namespace LogGatherTool
 			return Path.Combine(
 				Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
 				COMPANY_NAME,
-				PURODUCT_NAME,
+				PRODUCT_NAME,
 				CLIENT);
 		}
 
@@ -45,7 +45,7 @@ namespace LogGatherTool
 			return Path.Combine(
 				Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
 				COMPANY_NAME,
-				PURODUCT_NAME,
+				PRODUCT_NAME,
 				CLIENT);
 		}
 	}

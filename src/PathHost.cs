@@ -6,7 +6,7 @@ namespace LogGatherTool
 	public class PathHost
 	{
 		public const string COMPANY_NAME = "QualaTo";
-		public const string PURODUCT_NAME = "xSync Classroom";
+		public const string PRODUCT_NAME = "xSync Classroom";
 		public const string HOST = "Host";
 
 		//
@@ -23,7 +23,7 @@ namespace LogGatherTool
 			return Path.Combine(
 				Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
 				COMPANY_NAME,
-				PURODUCT_NAME,
+				PRODUCT_NAME,
 				HOST);
 		}
 
@@ -32,7 +32,7 @@ namespace LogGatherTool
 			return Path.Combine(
 				Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), // 32bit OSのためProgramFiles( X86 ) 不要
 				COMPANY_NAME,
-				PURODUCT_NAME,
+				PRODUCT_NAME,
 				HOST);
 		}
 
@@ -41,7 +41,7 @@ namespace LogGatherTool
 			return Path.Combine(
 				Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
 				COMPANY_NAME,
-				PURODUCT_NAME,
+				PRODUCT_NAME,
 				HOST);
 		}
 	}

@@ -28,14 +28,14 @@ namespace LogGatherTool.Tests
         [Fact]
         public void SilentRunZipsSystemInformationAndProductFiles()
         {
-            string product = Path.Combine(_dir, "config", PathHost.COMPANY_NAME, PathHost.PURODUCT_NAME);
+            string product = Path.Combine(_dir, "config", PathHost.COMPANY_NAME, PathHost.PRODUCT_NAME);
             foreach (string file in new[] { "Host/Logs/a.log", "Host/Content Cache/b", "Host/Logs/Data Cache/c", "Client/Logs/d.log", "Client/Bin/e" })
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(product, file)));
                 File.WriteAllText(Path.Combine(product, file), file);
             }
             // ProgramFiles is empty on Mono: the Host program folder lies under the current folder.
-            string bin = Path.Combine(_dir, PathHost.COMPANY_NAME, PathHost.PURODUCT_NAME, PathHost.HOST);
+            string bin = Path.Combine(_dir, PathHost.COMPANY_NAME, PathHost.PRODUCT_NAME, PathHost.HOST);
             Directory.CreateDirectory(bin);
             File.Copy(_exe, Path.Combine(bin, "LogGatherTool.exe"));
             string events = Environment.GetEnvironmentVariable("MONO_EVENTLOG_TYPE");

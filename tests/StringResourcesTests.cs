@@ -8,8 +8,8 @@ namespace LogGatherTool.Tests
     {
         // On Mono CommonApplicationData is /usr/share; each test puts back what it changes there.
         private static readonly string Company = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), PathHost.COMPANY_NAME);
-        private static readonly string HostFile = Path.Combine(Company, PathHost.PURODUCT_NAME, "Host", "Settings", "CommonSetting.xml");
-        private static readonly string ClientFile = Path.Combine(Company, PathHost.PURODUCT_NAME, "Client", "Setting", "ClientSetting.xml");
+        private static readonly string HostFile = Path.Combine(Company, PathHost.PRODUCT_NAME, "Host", "Settings", "CommonSetting.xml");
+        private static readonly string ClientFile = Path.Combine(Company, PathHost.PRODUCT_NAME, "Client", "Setting", "ClientSetting.xml");
 
         [Theory]
         [InlineData("ja-JP", null, "キャンセル")]
