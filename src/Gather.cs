@@ -125,18 +125,18 @@ namespace LogGatherTool
                             string ipinfo_log_file = Path.Combine(_workPath, @"ipinfo.txt");
                             try
                             {
-                                using (Process test = new Process())
+                                using (Process proc = new Process())
                                 {
-                                    test.StartInfo.FileName = "ipconfig";
-                                    test.StartInfo.UseShellExecute = false;
-                                    test.StartInfo.RedirectStandardOutput = true;
-                                    test.StartInfo.CreateNoWindow = true;
-                                    test.StartInfo.WorkingDirectory = _workPath;
-                                    test.StartInfo.WindowStyle = ProcessWindowStyle.Normal;
-                                    test.StartInfo.Arguments = " /all";
+                                    proc.StartInfo.FileName = "ipconfig";
+                                    proc.StartInfo.UseShellExecute = false;
+                                    proc.StartInfo.RedirectStandardOutput = true;
+                                    proc.StartInfo.CreateNoWindow = true;
+                                    proc.StartInfo.WorkingDirectory = _workPath;
+                                    proc.StartInfo.WindowStyle = ProcessWindowStyle.Normal;
+                                    proc.StartInfo.Arguments = " /all";
 
-                                    test.Start();
-                                    string str = test.StandardOutput.ReadToEnd();
+                                    proc.Start();
+                                    string str = proc.StandardOutput.ReadToEnd();
                                     using (StreamWriter wr = File.CreateText(ipinfo_log_file))
                                     {
                                         wr.Write(str);
@@ -168,16 +168,16 @@ namespace LogGatherTool
                             string dxinfo_log_file = Path.Combine(_workPath, @"dxdiag.txt");
                             try
                             {
-                                using (Process test = new Process())
+                                using (Process proc = new Process())
                                 {
-                                    test.StartInfo.FileName = "Dxdiag";
-                                    test.StartInfo.WorkingDirectory = _workPath;
-                                    test.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
-                                    test.StartInfo.CreateNoWindow = true;
-                                    test.StartInfo.Arguments = " /t \"" + dxinfo_log_file + "\"";
+                                    proc.StartInfo.FileName = "Dxdiag";
+                                    proc.StartInfo.WorkingDirectory = _workPath;
+                                    proc.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
+                                    proc.StartInfo.CreateNoWindow = true;
+                                    proc.StartInfo.Arguments = " /t \"" + dxinfo_log_file + "\"";
 
-                                    test.Start();
-                                    test.WaitForExit();
+                                    proc.Start();
+                                    proc.WaitForExit();
                                 }
                             }
                             catch (Exception error)
@@ -204,18 +204,18 @@ namespace LogGatherTool
                             string sys_log_file = Path.Combine(_workPath, @"sysinfo.txt");
                             try
                             {
-                                using (Process test = new Process())
+                                using (Process proc = new Process())
                                 {
-                                    test.StartInfo.FileName = "systeminfo.exe";
-                                    test.StartInfo.UseShellExecute = false;
-                                    test.StartInfo.RedirectStandardOutput = true;
-                                    test.StartInfo.CreateNoWindow = true;
-                                    test.StartInfo.WorkingDirectory = _workPath;
-                                    test.StartInfo.WindowStyle = ProcessWindowStyle.Normal;
-                                    test.StartInfo.Arguments = string.Empty;
+                                    proc.StartInfo.FileName = "systeminfo.exe";
+                                    proc.StartInfo.UseShellExecute = false;
+                                    proc.StartInfo.RedirectStandardOutput = true;
+                                    proc.StartInfo.CreateNoWindow = true;
+                                    proc.StartInfo.WorkingDirectory = _workPath;
+                                    proc.StartInfo.WindowStyle = ProcessWindowStyle.Normal;
+                                    proc.StartInfo.Arguments = string.Empty;
 
-                                    test.Start();
-                                    string str = test.StandardOutput.ReadToEnd();
+                                    proc.Start();
+                                    string str = proc.StandardOutput.ReadToEnd();
                                     using (StreamWriter wr = File.CreateText(sys_log_file))
                                     {
                                         wr.Write(str);
@@ -303,10 +303,10 @@ namespace LogGatherTool
                             string log_file = Path.Combine(_workPath, "MonitorInfo.txt");
                             try
                             {
-                                var _allScreens = System.Windows.Forms.Screen.AllScreens;
-                                string str = string.Format("Number of Monitors: {0}\r\n", _allScreens.Length);
-                                for(int i=0; i<_allScreens.Length; i++) {
-                                    str += string.Format("Monitor {0}: Rectangle={1}, Depth={2}\r\n", (i + 1), _allScreens[i].Bounds.ToString(), _allScreens[i].BitsPerPixel);
+                                var allScreens = System.Windows.Forms.Screen.AllScreens;
+                                string str = string.Format("Number of Monitors: {0}\r\n", allScreens.Length);
+                                for(int i=0; i<allScreens.Length; i++) {
+                                    str += string.Format("Monitor {0}: Rectangle={1}, Depth={2}\r\n", (i + 1), allScreens[i].Bounds.ToString(), allScreens[i].BitsPerPixel);
                                 }
 
                                 using (StreamWriter wr = File.CreateText(log_file))
@@ -661,14 +661,14 @@ namespace LogGatherTool
                 {
                     using (TextWriter tw = new StreamWriter(Path.Combine(_workPath, "Event" + eventType + ".txt")))
                     {
-                        int iddleIndexUntil = Math.Max(0, log.Entries.Count - MaxCount);
-                        for (int i = log.Entries.Count, iddleIndex = iddleIndexUntil; iddleIndex < i; iddleIndex++)
+                        int firstIndex = Math.Max(0, log.Entries.Count - MaxCount);
+                        for (int count = log.Entries.Count, index = firstIndex; index < count; index++)
                         {
-                            if (DateTime.Compare(log.Entries[iddleIndex].TimeGenerated, DateTime.Now.AddMonths(-1)) > 0)
+                            if (DateTime.Compare(log.Entries[index].TimeGenerated, DateTime.Now.AddMonths(-1)) > 0)
                             {
-                                string header_line0 = string.Format("{0}", log.Entries[iddleIndex].TimeGenerated.ToString());
-                                string header_line1 = string.Format("{0}\t{1}\t{2}\t{3}", log.Entries[iddleIndex].EntryType.ToString(), log.Entries[iddleIndex].Category, log.Entries[iddleIndex].Source, log.Entries[iddleIndex].InstanceId.ToString());
-                                string[] msg_list = log.Entries[iddleIndex].Message.Replace("\r\n", "\n").Split('\n');
+                                string header_line0 = string.Format("{0}", log.Entries[index].TimeGenerated.ToString());
+                                string header_line1 = string.Format("{0}\t{1}\t{2}\t{3}", log.Entries[index].EntryType.ToString(), log.Entries[index].Category, log.Entries[index].Source, log.Entries[index].InstanceId.ToString());
+                                string[] msg_list = log.Entries[index].Message.Replace("\r\n", "\n").Split('\n');
                                 int msg_num = 0;
                                 foreach (string msg in msg_list)
                                 {
@@ -700,28 +700,28 @@ namespace LogGatherTool
             string[] files = Directory.GetFiles(inPath, inSearchPattern, SearchOption.AllDirectories);
             foreach (string file in files)
             {
-                string strBuf = file;
+                string filePath = file;
                 string str = string.Empty;
                 try
                 {
-                    if (string.Compare(Path.GetExtension(strBuf), ".lnk", true) == 0)
+                    if (string.Compare(Path.GetExtension(filePath), ".lnk", true) == 0)
                     {
                         Shortcut shortcut = new Shortcut();
-                        shortcut.Load(strBuf);
+                        shortcut.Load(filePath);
 
                         string strShortcut = string.Format("{0},{1},{2},{3},{4}",
-                        strBuf,
+                        filePath,
                         shortcut.TargetPath,
                         shortcut.Arguments,
                         shortcut.Description,
                         shortcut.WorkingDirectory);
                         inStream.WriteLine(strShortcut);
 
-                        strBuf = shortcut.TargetPath;
+                        filePath = shortcut.TargetPath;
                     }
 
-                    FileVersionInfo info = FileVersionInfo.GetVersionInfo(strBuf);
-                    FileInfo fileinfo = new FileInfo(strBuf);
+                    FileVersionInfo info = FileVersionInfo.GetVersionInfo(filePath);
+                    FileInfo fileinfo = new FileInfo(filePath);
                     string CompanyName = info.CompanyName;
                     string ProductName = info.ProductName;
                     string ProductVersion = info.ProductVersion;
@@ -735,7 +735,7 @@ namespace LogGatherTool
                     string AssemblyVersion = string.Empty;
                     try
                     {
-                        System.Reflection.AssemblyName asmName = System.Reflection.AssemblyName.GetAssemblyName(strBuf);
+                        System.Reflection.AssemblyName asmName = System.Reflection.AssemblyName.GetAssemblyName(filePath);
                         AssemblyName = asmName.Name;
                         AssemblyVersion = asmName.Version.ToString();
                     }
@@ -745,7 +745,7 @@ namespace LogGatherTool
                     }
 
                     str = string.Format("{0},{1},{2},{3},{4},{5},{6},{7},{8} {9},{10} {11}",
-                    strBuf,
+                    filePath,
                     CompanyName,
                     ProductName,
                     ProductVersion,
@@ -758,7 +758,7 @@ namespace LogGatherTool
                 }
                 catch (Exception error)
                 {
-                    str = string.Format("Exception: Path({0})\r\n Msg={1} Stack={2}", strBuf, error.Message, error.StackTrace);
+                    str = string.Format("Exception: Path({0})\r\n Msg={1} Stack={2}", filePath, error.Message, error.StackTrace);
                 }
                 if (!string.IsNullOrEmpty(str))
                 {
@@ -771,7 +771,7 @@ namespace LogGatherTool
         {
             try
             {
-                string regCpuFilePath = Path.Combine(_workPath, inFilePath);
+                string logFilePath = Path.Combine(_workPath, inFilePath);
                 try
                 {
                     using (Process proc = new Process())
@@ -785,7 +785,7 @@ namespace LogGatherTool
                         proc.StartInfo.Arguments = string.Format("query \"{0}\" /s", inRegistryPath);
                         proc.Start();
                         string str = proc.StandardOutput.ReadToEnd();
-                        using (StreamWriter wr = File.CreateText(regCpuFilePath))
+                        using (StreamWriter wr = File.CreateText(logFilePath))
                         {
                             wr.Write(str);
                         }
@@ -795,7 +795,7 @@ namespace LogGatherTool
                 {
                     _status = Status.NGPart;
                     string msg = string.Format("Exception: Msg={0} Stack={1}", error.Message, error.StackTrace);
-                    using (StreamWriter wr = new StreamWriter(regCpuFilePath))
+                    using (StreamWriter wr = new StreamWriter(logFilePath))
                     {
                         wr.Write(msg);
                     }
@@ -835,7 +835,7 @@ namespace LogGatherTool
             }
         }
 
-        private void CopyLogFiles(string inSrcPath, string inDstPath, string[] inExludeArray)
+        private void CopyLogFiles(string inSrcPath, string inDstPath, string[] inExcludeArray)
         {
             if (!Directory.Exists(inSrcPath))
             {
@@ -849,7 +849,7 @@ namespace LogGatherTool
                 string dir_name = Path.GetFileName(dir);
 
                 bool exclude_flag = false;
-                foreach (string exclude_name in inExludeArray)
+                foreach (string exclude_name in inExcludeArray)
                 {
                     if (exclude_name == dir_name)
                     {
@@ -865,7 +865,7 @@ namespace LogGatherTool
                 string src = dir;
                 string dst = Path.Combine(inDstPath, dir_name);
                 _fileUtility.CreateDirectory(dst);
-                CopyLogFiles(src, dst, inExludeArray);
+                CopyLogFiles(src, dst, inExcludeArray);
             }
 
             // File

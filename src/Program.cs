@@ -26,17 +26,17 @@ namespace LogGatherTool
 			// Callされていない場合でも作成先を指定できる
 			if ( string.IsNullOrEmpty(_zipPath) )
 			{
-				SaveFileDialog cfSaveFileDialog = new SaveFileDialog();
-				cfSaveFileDialog.Filter = "Compress Files(*.zip)|*.zip";
-				cfSaveFileDialog.InitialDirectory = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
-				cfSaveFileDialog.FileName = GenerateFileName();
+				SaveFileDialog saveFileDialog = new SaveFileDialog();
+				saveFileDialog.Filter = "Compress Files(*.zip)|*.zip";
+				saveFileDialog.InitialDirectory = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
+				saveFileDialog.FileName = GenerateFileName();
 
-				if (cfSaveFileDialog.ShowDialog() == DialogResult.OK)
+				if (saveFileDialog.ShowDialog() == DialogResult.OK)
 				{
-					_zipPath = cfSaveFileDialog.FileName;
+					_zipPath = saveFileDialog.FileName;
 				}
 
-				cfSaveFileDialog.Dispose();
+				saveFileDialog.Dispose();
 			}
 
 			if (!string.IsNullOrEmpty(_zipPath))
