@@ -30,9 +30,9 @@ namespace LogGatherTool
 		#region Event handler
 		private void MainForm_Load(object sender, System.EventArgs e)
 		{
-			Text = StringResources.Get("res_title");
-			label1.Text = StringResources.Get("msg_gathering");
-			button1.Text = StringResources.Get("res_cancel");
+			Text = StringResources.Get(StringResources.RES_TITLE);
+			label1.Text = StringResources.Get(StringResources.MSG_GATHERING);
+			button1.Text = StringResources.Get(StringResources.RES_CANCEL);
 			if (_silent)
 			{
 				button1.Enabled = false;
@@ -71,7 +71,7 @@ namespace LogGatherTool
 			// ボタン連打によるイベントを数回発火させないよう、
 			// 処理を開始したらボタンを無効化します。
 			button1.Enabled = false;
-			label1.Text = StringResources.Get("msg_canceling");
+			label1.Text = StringResources.Get(StringResources.MSG_CANCELING);
 
 			_gather.Cancel();
 
@@ -112,14 +112,14 @@ namespace LogGatherTool
 			progressBar1.Style = ProgressBarStyle.Continuous;
 			progressBar1.Value = 100;
 
-			string title = StringResources.Get("res_title");
+			string title = StringResources.Get(StringResources.RES_TITLE);
 
 			if(inStatus == Gather.Status.OK)
 			{
 				Environment.ExitCode = 0;
 				if (!_silent)
 				{
-					MessageBox.Show(this, StringResources.Get("msg_completed"), title, MessageBoxButtons.OK, MessageBoxIcon.Information);
+					MessageBox.Show(this, StringResources.Get(StringResources.MSG_COMPLETED), title, MessageBoxButtons.OK, MessageBoxIcon.Information);
 				}
 			}
 			else if(inStatus == Gather.Status.Cancel)
@@ -127,7 +127,7 @@ namespace LogGatherTool
 				Environment.ExitCode = 1;
 				if (!_silent)
 				{
-					MessageBox.Show(this, StringResources.Get("msg_aborted"), title, MessageBoxButtons.OK, MessageBoxIcon.Information);
+					MessageBox.Show(this, StringResources.Get(StringResources.MSG_ABORTED), title, MessageBoxButtons.OK, MessageBoxIcon.Information);
 				}
 			}
 			else if(inStatus == Gather.Status.NG)
@@ -135,7 +135,7 @@ namespace LogGatherTool
 				Environment.ExitCode = 2;
 				if (!_silent)
 				{
-					MessageBox.Show(this, StringResources.Get("msg_failed"), title, MessageBoxButtons.OK, MessageBoxIcon.Error);
+					MessageBox.Show(this, StringResources.Get(StringResources.MSG_FAILED), title, MessageBoxButtons.OK, MessageBoxIcon.Error);
 				}
 			}
 			else if (inStatus == Gather.Status.NGPart)
@@ -143,7 +143,7 @@ namespace LogGatherTool
 				Environment.ExitCode = 3;
 				if (!_silent)
 				{
-					MessageBox.Show(this, StringResources.Get("msg_partial_completed"), title, MessageBoxButtons.OK, MessageBoxIcon.Error);
+					MessageBox.Show(this, StringResources.Get(StringResources.MSG_PARTIAL_COMPLETED), title, MessageBoxButtons.OK, MessageBoxIcon.Error);
 				}
 			}
 			Close();
