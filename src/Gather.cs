@@ -59,12 +59,12 @@ namespace LogGatherTool
             DeleteTempFiles();
             _fileUtility.CreateDirectory(_workPath);
 
-            Progress?.Invoke((int)Step.TotalStep, (int)(_step));
+            Progress?.Invoke((int)Step.TotalStep, (int)_step);
 
             while (_step != Step.END && !_cancel)
             {
                 RunPart();
-                Progress?.Invoke((int)Step.TotalStep, (int)(_step));
+                Progress?.Invoke((int)Step.TotalStep, (int)_step);
 
                 if (_cancel)
                 {
@@ -72,7 +72,7 @@ namespace LogGatherTool
                 }
             }
 
-            Progress?.Invoke((int)Step.TotalStep, (int)(_step));
+            Progress?.Invoke((int)Step.TotalStep, (int)_step);
 
             if (_cancel)
             {
@@ -340,7 +340,7 @@ namespace LogGatherTool
                             string log_file = Path.Combine(_workPath, "DriveInfo.txt");
                             try
                             {
-                                string str = string.Format("");
+                                string str = string.Empty;
                                 var drive_infos = DriveInfo.GetDrives();
                                 for (int i = 0; i < drive_infos.Length; i++)
                                 {
@@ -424,8 +424,7 @@ namespace LogGatherTool
                             try
                             {
                                 string fileName = Path.Combine(Environment.GetEnvironmentVariable("SystemRoot"), "WindowsUpdate.log");
-                                string tempFile = log_file;
-                                _fileUtility.CopyFile(fileName, tempFile, true);
+                                _fileUtility.CopyFile(fileName, log_file, true);
                             }
 
                             catch (Exception error)
@@ -666,7 +665,7 @@ namespace LogGatherTool
                         {
                             if (DateTime.Compare(log.Entries[index].TimeGenerated, DateTime.Now.AddMonths(-1)) > 0)
                             {
-                                string header_line0 = string.Format("{0}", log.Entries[index].TimeGenerated.ToString());
+                                string header_line0 = log.Entries[index].TimeGenerated.ToString();
                                 string header_line1 = string.Format("{0}\t{1}\t{2}\t{3}", log.Entries[index].EntryType.ToString(), log.Entries[index].Category, log.Entries[index].Source, log.Entries[index].InstanceId.ToString());
                                 string[] msg_list = log.Entries[index].Message.Replace("\r\n", "\n").Split('\n');
                                 int msg_num = 0;
@@ -862,10 +861,9 @@ namespace LogGatherTool
                     continue;
                 }
 
-                string src = dir;
                 string dst = Path.Combine(inDstPath, dir_name);
                 _fileUtility.CreateDirectory(dst);
-                CopyLogFiles(src, dst, inExcludeArray);
+                CopyLogFiles(dir, dst, inExcludeArray);
             }
 
             // File
@@ -874,10 +872,9 @@ namespace LogGatherTool
             {
                 string file_name = Path.GetFileName(file);
 
-                string src = file;
                 string dst = Path.Combine(inDstPath, file_name);
 
-                _fileUtility.CopyFile(src, dst, true);
+                _fileUtility.CopyFile(file, dst, true);
             }
         }
 
